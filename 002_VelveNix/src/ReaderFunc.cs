@@ -304,7 +304,7 @@ namespace VelveNix
                         _dlg_id = dlg_id,
                         _url = dlgUrl,
                         _readFunc = this,
-                        _jsonDataIn = passJson
+                        _jsonDataIn = data
                     };
 
                     dlg.ShowDialog();
