@@ -1,5 +1,10 @@
 extern alias VelveNix;
 
+using System;
+using System.IO;
+using System.Linq;
+using System.Resources;
+using System.Xml.Linq;
 using VelveNix::VelveNix;
 using Xunit;
 
@@ -86,6 +91,21 @@ namespace Tests
             Assert.Equal("88-9", termId);
             Assert.False(Util.formatCancelNo("123456789012345"));
             Assert.False(Util.formatCancelNo("123456789012345\u00e9"));
+        }
+
+        [Fact]
+        public void App_StartupUriNamesACompiledWindow()
+        {
+            // WPF resolves App.xaml's StartupUri from the application's root.
+            string appXaml = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "002_VelveNix", "src", "App.xaml");
+            string startupUri = (string)XDocument.Load(appXaml).Root.Attribute("StartupUri");
+            string baml = Path.ChangeExtension(startupUri.ToLowerInvariant(), ".baml");
+
+            var assembly = typeof(MiscHelper).Assembly;
+            using (var reader = new ResourceReader(assembly.GetManifestResourceStream("VelveNix.g.resources")))
+            {
+                Assert.Contains(baml, reader.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key));
+            }
         }
     }
 }
