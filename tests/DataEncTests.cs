@@ -15,6 +15,10 @@ namespace Tests
             new RC4(Encoding.ASCII.GetBytes("Secret")).encrypt(plain, plain.Length, cipher);
 
             Assert.Equal("45A01F645FC35B383552544B9BF5", System.BitConverter.ToString(cipher).Replace("-", ""));
+
+            // The same key taken from the middle of a larger array.
+            new RC4(Encoding.ASCII.GetBytes("..Secret.."), 2, 6).encrypt(plain, plain.Length, cipher);
+            Assert.Equal("45A01F645FC35B383552544B9BF5", System.BitConverter.ToString(cipher).Replace("-", ""));
         }
 
         [Fact]

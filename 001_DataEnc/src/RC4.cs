@@ -37,7 +37,7 @@ namespace DataEnc {
 			for (i = 0; i <= 255; i++) 
 			{
 				temp = m_key[i];
-				temp2 += (byte)(keyData[j] + temp);
+				temp2 += (byte)(keyData[offset + j] + temp);
 				m_key[i] = m_key[temp2];
 				m_key[temp2] = temp;
 				if (++j == length)
