@@ -553,6 +553,7 @@ namespace VelveNix
 
                 if (retCode == (int)eRetCode.E_READER_UNAVAILABLE)
                 {
+                    DisConnectReader();
                     ConnectReader();
                 }
                 else if (retCode != (int)eRetCode.SUCCESS &&
@@ -816,7 +817,7 @@ namespace VelveNix
             retCode = (int)eRetCode.SUCCESS;
             try
             {
-                var v = Convert.ToUInt64(str.PadRight(16, '0'), 16);
+                var v = Convert.ToUInt64(str.PadLeft(16, '0'), 16);
                 UIntPtr cardHanle = new UIntPtr(v);
 
                 retCode = Card.SCardDisconnect(cardHanle, Card.Disposition.SCARD_LEAVE_CARD);
@@ -1228,7 +1229,7 @@ namespace VelveNix
             if (!Util.formatCancelNo(_cancel_no) ||
                 !Util.Verify_NumberStr(_tax_kind, 5, 5) ||
                 !Util.Verify_NumberStr(_amt, 1, 12) ||
-                int.Parse(_amt) == 0)
+                long.Parse(_amt) == 0)
             {
                 retCode = (int)eRetCode.E_WRONG_PARAM;
                 return null;
@@ -1273,7 +1274,7 @@ namespace VelveNix
                 !Util.formatCancelNo(_cancel_no) ||
                 !Util.Verify_NumberStr(_tax_kind, 5, 5) ||
                 !Util.Verify_NumberStr(_amt, 1, 12) ||
-                int.Parse(_amt) == 0 ||
+                long.Parse(_amt) == 0 ||
                 !Util.formatTermId(ref _term_id))
             {
                 retCode = (int)eRetCode.E_WRONG_PARAM;
@@ -1392,7 +1393,7 @@ namespace VelveNix
             if (!Util.formatIssueNo(ref _in_bk) ||
                 !Util.formatAccount(ref _in_acno) ||
                 !Util.Verify_NumberStr(_amt, 1, 12) ||
-                int.Parse(_amt) == 0)
+                long.Parse(_amt) == 0)
             {
                 retCode = (int)eRetCode.E_WRONG_PARAM;
                 return null;
@@ -1439,7 +1440,7 @@ namespace VelveNix
                 !Util.formatAccount(ref _in_acno) ||
                 !Util.formatIssueNo(ref _in_bk) ||
                 !Util.Verify_NumberStr(_amt, 1, 12) ||
-                int.Parse(_amt) == 0 ||
+                long.Parse(_amt) == 0 ||
                 !Util.formatTermId(ref _term_id))
             {
                 retCode = (int)eRetCode.E_WRONG_PARAM;
@@ -1488,7 +1489,7 @@ namespace VelveNix
 
             if (!Util.formatAccount(ref _in_acno) ||
                 !Util.Verify_NumberStr(_amt, 1, 12) ||
-                int.Parse(_amt) == 0)
+                long.Parse(_amt) == 0)
             {
                 retCode = (int)eRetCode.E_WRONG_PARAM;
                 return null;
@@ -1532,7 +1533,7 @@ namespace VelveNix
             if (!Util.formatAccount(ref _out_acno) ||
                 !Util.formatAccount(ref _in_acno) ||
                 !Util.Verify_NumberStr(_amt, 1, 12) ||
-                int.Parse(_amt) == 0 ||
+                long.Parse(_amt) == 0 ||
                 !Util.formatTermId(ref _term_id))
             {
                 retCode = (int)eRetCode.E_WRONG_PARAM;

@@ -50,7 +50,7 @@ namespace VelveNix
 
         /// <summary>
         /// Returns true as soon as any storage file contains the UIID bytes. Returns false after
-        /// about ten seconds or on any exception. Every pass rereads all files from the start.
+        /// about waitMilliseconds or on any exception. Every pass rereads all files from the start.
         /// </summary>
         public static bool CheckUIID(string uiid, string browser, int waitMilliseconds, long writeTime)
         {
@@ -69,15 +69,15 @@ namespace VelveNix
                 {
                     elapsedTime = DateTime.Now - startFindingTime;
                     // The limit is checked only at the start of a pass, so the total wait can run
-                    // past ten seconds by one full pass, including 50 ms per file.
-                    if (elapsedTime > TimeSpan.FromMilliseconds(10000))
+                    // past waitMilliseconds by one full pass, including 50 ms per file.
+                    if (elapsedTime > TimeSpan.FromMilliseconds(waitMilliseconds))
                     {
-                        // 若10秒內沒找到帳號UIID，則離開
+                        // 若等待時間內沒找到帳號UIID，則離開
                         break;
                     }
                     else if (localFiles.Length == 0)
                     {
-                        // When no files were found, the loop just waits out the ten seconds in 100
+                        // When no files were found, the loop just waits out waitMilliseconds in 100
                         // ms steps, since the file list is never fetched again.
                         Global.Logger.Info("異常: 沒有瀏覽器({0})的Local Storage檔案", browser);
                         Thread.Sleep(100); //冷卻一下，表示正常落差
@@ -96,9 +96,9 @@ namespace VelveNix
 
                         // FileShare.ReadWrite lets the file be read while the browser still holds
                         // it open for writing.
-                        using (FileStream f = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        try
                         {
-                            try
+                            using (FileStream f = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 // The buffer is reused for each file and cleared first, so a match
                                 // can never span two files.
@@ -119,13 +119,13 @@ namespace VelveNix
                                 }
                                 f.Close();
                             }
-                            catch (IOException)
-                            {
-                                // A locked file is skipped for this pass and read again on the
-                                // next one.
-                                Global.Logger.Warn(string.Format("FileStream IOException(file is locked), UIID：{0}，file：{1}", uiid, Path.GetFileName(filePath)));
+                        }
+                        catch (IOException)
+                        {
+                            // A locked or removed file is skipped for this pass and tried again on
+                            // the next one.
+                            Global.Logger.Warn(string.Format("FileStream IOException(file is locked), UIID：{0}，file：{1}", uiid, Path.GetFileName(filePath)));
 
-                            }
                         }
                         // Pause between files to keep the polling light.
                         Thread.Sleep(50);
