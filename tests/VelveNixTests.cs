@@ -97,7 +97,7 @@ namespace Tests
         public void App_StartupUriNamesACompiledWindow()
         {
             // WPF resolves App.xaml's StartupUri from the application's root.
-            string appXaml = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "002_VelveNix", "src", "App.xaml");
+            string appXaml = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "VelveNix", "src", "App.xaml");
             string startupUri = (string)XDocument.Load(appXaml).Root.Attribute("StartupUri");
             string baml = Path.ChangeExtension(startupUri.ToLowerInvariant(), ".baml");
 
