@@ -87,13 +87,6 @@ namespace VelveNix
                     List<byte> haystack = new List<byte>();
                     foreach (string filePath in localFiles)
                     {
-                        DateTime fileWriteTime = File.GetLastWriteTime(filePath);
-                        string dateStrFile = string.Format("{0}/{1}/{2}", fileWriteTime.Year, fileWriteTime.Month, fileWriteTime.Day);
-                        string dateStrNow = string.Format("{0}/{1}/{2}", startFindingTime.Year, startFindingTime.Month, startFindingTime.Day);
-                        var b1 = dateStrFile.Equals(dateStrNow);
-                        DateTime utc = new DateTime(1970, 1, 1);
-                        Int64 writeTimeFile = Convert.ToInt64((fileWriteTime).Subtract(utc).TotalMilliseconds);
-
                         // FileShare.ReadWrite lets the file be read while the browser still holds
                         // it open for writing.
                         try
@@ -183,8 +176,7 @@ namespace VelveNix
                     }
                     else
                     {
-                        string accsubtring = splittedWords[0].Substring(splittedWords[0].Length - withLastN, withLastN);
-                        return accsubtring;
+                        return splittedWords[0].Substring(splittedWords[0].Length - withLastN, withLastN);
                     }
                 }
             }

@@ -322,7 +322,6 @@ namespace VelveNix
 
             dlg_RepJson = scard_dlg.WaitReply();
 
-            dlg_RepJson.ToJson();
             retCode = (int)dlg_RepJson["cmd"];
             if (retCode != (int)eRetCode.SUCCESS)
                 return false;
@@ -474,7 +473,7 @@ namespace VelveNix
             int index = 0;
 
             int dwLen;
-            dwLen = (int)buffer[index];
+            dwLen = buffer[index];
             ++index;
             txnRet.ic_sno = Encoding.Default.GetString(buffer, index, dwLen);
             index += dwLen;
@@ -696,7 +695,7 @@ namespace VelveNix
                 Global.Logger.Error($"Exception when SetReaderName: {ex.ToString()}");
                 retCode = (int)eRetCode.E_UNEXPECTED;
                 return false;
-            };
+            }
             return true;
         }
 
@@ -805,8 +804,7 @@ namespace VelveNix
         public string GetCardHandle()
         {
             retCode = (int)eRetCode.SUCCESS;
-            var strHandle = ((ulong)CardHandle).ToString("X8").Substring(0, 8).ToLower();
-            return strHandle;
+            return ((ulong)CardHandle).ToString("X8").Substring(0, 8).ToLower();
         }
 
         /// <summary>
@@ -950,8 +948,6 @@ namespace VelveNix
                 return false;
             }
 
-            byte[] new_pass = Util.StringToBytes(new_pin);
-
             byte[] fiscPath = { 0x00, 0xC2 };
             byte[] inbuf = Util.pack(Util.pad_password(new_pin));
 
@@ -981,7 +977,6 @@ namespace VelveNix
             retCode = (int)eRetCode.SUCCESS;
             byte outlen = 0;
             byte[] recBuff = new byte[16];
-            byte[] outRecBuff = new byte[40];
 
             retCode = FISC_Api.FISC_ReadBinary(CardHandle, 0, 16, ref recBuff, ref outlen, ref uiSW12);
             Global.Logger.Debug("In ReadBinary, CardHandle is {0}", CardHandle.ToString());
@@ -1043,13 +1038,12 @@ namespace VelveNix
             if (remark == null)
                 return null;
 
-            TradeOutInfo txnRet = new TradeOutInfo()
+            return new TradeOutInfo()
             {
                 ic_sno = Util.BytesToString(baRBuf, 1, 8),
                 tac = Util.unpack(Util.SubArray(baRBuf, 11, 8), 8),
                 memo = Util.unpack(remark, 30)
             };
-            return txnRet;
         }
 
         public TradeOutInfo GetOTPByPin(byte verify_type, string pin)
@@ -1088,7 +1082,7 @@ namespace VelveNix
                 ic_sno = Util.BytesToString(baRBuf, 1, 8),
                 tac = Util.unpack(Util.SubArray(baRBuf, 11, 8), 8),
                 memo = Util.unpack(remark, 30)
-            }; ;
+            };
         }
 
         /// <summary>
@@ -1104,8 +1098,6 @@ namespace VelveNix
 
             //允許為 NULL 的 request 欄位，原本是 MTAC，但已拿掉
 
-            //create_command
-            byte[] baOptions = { 0x10, 0x01 };
             byte[] baPre_EF = { 0x10, 0x80 };
 
             byte[] baRBuf = new byte[64];   //result
@@ -1169,7 +1161,6 @@ namespace VelveNix
 
             //允許為 NULL 的 request 欄位，原本是 MTAC，但已拿掉
 
-            byte[] baOptions = { 0x10, 0x01 }; //create_command
             byte[] baPre_EF = { 0x10, 0x80 };
 
             //serverd PCODE
@@ -1319,8 +1310,6 @@ namespace VelveNix
 
             //允許為 NULL 的 request 欄位，原本是 MTAC，但已拿掉
 
-            //create_command
-            byte[] baOptions = { 0x10, 0x01 };
             byte[] baPre_EF = { 0x10, 0x80 };
 
             //serverd PCODE

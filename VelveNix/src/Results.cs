@@ -1,9 +1,4 @@
 using System;
-using System.Net.Sockets;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using Brushes = System.Windows.Media.Brushes;
 
 namespace VelveNix {
     /// <summary>

@@ -40,8 +40,6 @@ namespace VelveNix.Dialog
 
         private void VirtualKey_Click(object sender, RoutedEventArgs e)
         {
-            int iNumber = int.Parse((sender as Button).Content.ToString());
-
             // Appends the button's displayed digit, not a digit tied to the button's name, because
             // the labels are shuffled.
             vkInput.Password += (sender as Button).Content.ToString();
