@@ -10,7 +10,7 @@ namespace BranoVik
 
 
         
-        static public string VelveNixPath = @"VelveNix.exe";
+        static public string VelveNixPath = VelveNixFileName;
         public const string VelveNixFileName = @"VelveNix.exe";
 
         static public string GetCurrentMethod()

@@ -1334,7 +1334,7 @@ namespace VelveNix
             }
 
             //fisc need different messages' id and length(has added 2 byte)
-            if (tfr_type == 1)	//gen_IC_Card,
+            if (tfr_type == TFR_TYPE_256X)	//gen_IC_Card,
                 p_code = p_code.Substring(0, 2) + "6" + p_code.Substring(3);
 
             string date_time;
@@ -1347,11 +1347,11 @@ namespace VelveNix
             sTfrOutBuff += transfer_in.baIFD_ID;                //in buff = SERVER-No(12)
             sTfrOutBuff += transfer_in.baIFD_Chk_Code;          //180 = XMN(8), using srand(atoi(1st 3))
             sTfrOutBuff += date_time;                           //188 = DT28(14)
-            if (tfr_type == 0)
+            if (tfr_type == TFR_TYPE_252X)
                 sTfrOutBuff += transfer_in.baImport_Account;    //202 = TRLP(16), 轉入帳號
             sTfrOutBuff += transfer_in.card_info1.baAccount1;   //218 = DRIN(16), 轉出帳號
 
-            byte bLen = (tfr_type == 0) ? (byte)0x050 : (byte)0x040;
+            byte bLen = (tfr_type == TFR_TYPE_252X) ? (byte)0x050 : (byte)0x040;
             byte[] baWriteBuf = Util.StringToBytes(sTfrOutBuff);
             byte[] baRBuf = new byte[64];    //result
             byte bRLen = 0;
